@@ -594,7 +594,8 @@ namespace Ed.Eto.TestUI
 				Items = {
 					new StackLayoutItem(ed1, true) {
 						VerticalAlignment = VerticalAlignment.Stretch,
-						HorizontalAlignment = HorizontalAlignment.Stretch }
+						HorizontalAlignment = HorizontalAlignment.Stretch },
+					new StackLayoutItem(edOutputTextArea, HorizontalAlignment.Stretch)
 				}
 			};
 			// A plain Label supplies the default UI font family and size, which are then reused in
