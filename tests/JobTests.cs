@@ -42,9 +42,9 @@ namespace Tests
 			{
 				Find<CheckBox>("insert spaces").Checked = true;
 				Nth<NumericStepper>(0).Value = 4;
-				Type("\t");
+				Press(SWF.Keys.Tab);
 				Find<CheckBox>("insert spaces").Checked = false;
-				Type("\t");
+				Press(SWF.Keys.Tab);
 				Assert.Equal("a   \tb", Text);
 			});
 		}

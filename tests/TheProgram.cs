@@ -61,6 +61,15 @@ namespace Tests
 		/// <summary>Types text at the caret, as the keyboard does.</summary>
 		public static void Type(string text) => Surface.SelectedText = text;
 
+		/// <summary>Presses a key in the surface, through the native control's key handling.</summary>
+		public static void Press(SWF.Keys key)
+		{
+			var box = (SWF.Control)((global::Eto.WinForms.Handler)Surface.Handler).N;
+			var down = SWF.Message.Create(box.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
+			if (!box.PreProcessMessage(ref down))
+				typeof(SWF.Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { down });
+		}
+
 		/// <summary>The text of the message box that the action shows, which is closed again.</summary>
 		public static string MessageOf(Action action)
 		{

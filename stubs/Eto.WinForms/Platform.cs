@@ -31,7 +31,7 @@ namespace Eto.WinForms
 			A<CheckBox.IHandler>(() => new SWF.CheckBox { AutoSize = true });
 			A<TextBox.IHandler>(() => new SWF.TextBox());
 			A<TextArea.IHandler>(() => new SWF.TextBox { Multiline = true, AutoSize = false, ScrollBars = SWF.ScrollBars.Vertical });
-			A<RichTextArea.IHandler>(() => new SWF.RichTextBox { ContextMenu = null });
+			A<RichTextArea.IHandler>(() => new SWF.RichTextBox { ContextMenu = null, AcceptsTab = true });
 			A<NumericStepper.IHandler>(() => new SWF.NumericUpDown { Minimum = -1000000, Maximum = 1000000 });
 			A<DropDown.IHandler>(() => new SWF.ComboBox { DropDownStyle = SWF.ComboBoxStyle.DropDownList });
 			A<Label.IHandler>(() => new SWF.Label { AutoSize = true });
