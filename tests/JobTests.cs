@@ -91,8 +91,12 @@ namespace Tests
 			SetText("one\ntwo\nthree");
 			Run(() =>
 			{
-				(LineStepper.Value, ColumnStepper.Value) = (2, 3);
-				Click("Move cursor and reveal line in center if outside viewport");
+				foreach (var (line, column) in new[] { ("3", "1"), ("2", "3") })
+				{
+					TypeInto(LineStepper, line);
+					TypeInto(ColumnStepper, column);
+					Click("Move cursor and reveal line in center if outside viewport");
+				}
 			});
 			Until(() => Surface.HasFocus);
 			Assert.Equal("lineNumber: 2, character (column): 3", Run(() => MessageOf(() => Menu("get current cursor position"))));

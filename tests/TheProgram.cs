@@ -61,6 +61,9 @@ namespace Tests
 		/// <summary>Types text at the caret, as the keyboard does.</summary>
 		public static void Type(string text) => Surface.SelectedText = text;
 
+		/// <summary>Types text into a control's native box, as the keyboard does.</summary>
+		public static void TypeInto(Control control, string text) => ((SWF.Control)((global::Eto.WinForms.Handler)control.Handler).N).Text = text;
+
 		/// <summary>Presses a key in the surface, through the native control's key handling.</summary>
 		public static void Press(SWF.Keys key)
 		{

@@ -32,7 +32,7 @@ namespace Eto.WinForms
 			A<TextBox.IHandler>(() => new SWF.TextBox());
 			A<TextArea.IHandler>(() => new SWF.TextBox { Multiline = true, AutoSize = false, ScrollBars = SWF.ScrollBars.Vertical });
 			A<RichTextArea.IHandler>(() => new SWF.RichTextBox { ContextMenu = null, AcceptsTab = true });
-			A<NumericStepper.IHandler>(() => new SWF.NumericUpDown { Minimum = -1000000, Maximum = 1000000 });
+			A<NumericStepper.IHandler>(() => new Stepper { Minimum = -1000000, Maximum = 1000000 });
 			A<DropDown.IHandler>(() => new SWF.ComboBox { DropDownStyle = SWF.ComboBoxStyle.DropDownList });
 			A<Label.IHandler>(() => new SWF.Label { AutoSize = true });
 			A<Font.IHandler>(() => null);
@@ -265,6 +265,17 @@ namespace Eto.WinForms
 			public object Callback;
 
 			public void Fire(object sender, EventArgs e) => M.Invoke(Callback, new[] { W, Conv(e, M.GetParameters()[1].ParameterType) });
+		}
+	}
+
+	// Mono's NumericUpDown stays "changing text" when its own update leaves the text as it was, and then takes
+	// the user's next typing for its own: the value typed is never read. The update's flag is cleared here.
+	class Stepper : SWF.NumericUpDown
+	{
+		protected override void UpdateEditText()
+		{
+			base.UpdateEditText();
+			ChangingText = false;
 		}
 	}
 }
