@@ -111,7 +111,12 @@ namespace Eto.WinForms
 				case "ShowDialog":
 					values.TryGetValue(W is AboutDialog ? "ProgramName" : "Text", out var text);
 					values.TryGetValue(W is AboutDialog ? "Title" : "Caption", out var caption);
+					var main = SWF.Application.OpenForms[0];
+					var focused = main.ActiveControl;
 					SWF.MessageBox.Show(text + "", caption + "");
+					// Mono leaves the control that had the focus marked as focused but without the keyboard: focus it anew.
+					main.ActiveControl = null;
+					focused?.Focus();
 					return DialogResult.Ok;
 				case "Focus": if (!c.SelectNextControl(null, true, true, true, false)) c.Focus(); return null;
 				case "Append": t.AppendText((string)a[0]); return null;
