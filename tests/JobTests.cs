@@ -177,7 +177,7 @@ namespace Tests
 				Type("x");
 				Assert.Equal("sl:1, sc:2, el:1, ec:2, rl:0, text:x", Nth<TextArea>(1).Text);
 				typeof(SWF.Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-					.Invoke(((global::Eto.WinForms.Handler)Surface.Handler).N, new[] { new SWF.MouseEventArgs(SWF.MouseButtons.Right, 1, 10, 20, 0) });
+					.Invoke(Native<object>(Surface), new[] { new SWF.MouseEventArgs(SWF.MouseButtons.Right, 1, 10, 20, 0) });
 				Assert.Equal("sl:1, sc:3, el:1, ec:3, x:10, y:20", Nth<TextArea>(2).Text);
 				Click("Content Change unsubsc.");
 				Type("y");
@@ -254,7 +254,7 @@ namespace Tests
 			});
 		}
 
-		static void CloseCompletion() => Run(() => ((SWF.ToolStripDropDown)((global::Eto.WinForms.Handler)LastContextMenu.Handler).N).Close());
+		static void CloseCompletion() => Run(() => Native<SWF.ToolStripDropDown>(LastContextMenu).Close());
 
 		[Fact]
 		public void PythonCompletionIsOfferedAndInserted()

@@ -61,13 +61,16 @@ namespace Tests
 		/// <summary>Types text at the caret, as the keyboard does.</summary>
 		public static void Type(string text) => Surface.SelectedText = text;
 
+		/// <summary>The System.Windows.Forms object that does the widget's work in the platform stand-in.</summary>
+		public static T Native<T>(global::Eto.Widget widget) => (T)((global::Eto.WinForms.Handler)widget.Handler).N;
+
 		/// <summary>Types text into a control's native box, as the keyboard does.</summary>
-		public static void TypeInto(Control control, string text) => ((SWF.Control)((global::Eto.WinForms.Handler)control.Handler).N).Text = text;
+		public static void TypeInto(Control control, string text) => Native<SWF.Control>(control).Text = text;
 
 		/// <summary>Presses a key in the surface, through the native control's key handling.</summary>
 		public static void Press(SWF.Keys key)
 		{
-			var box = (SWF.Control)((global::Eto.WinForms.Handler)Surface.Handler).N;
+			var box = Native<SWF.Control>(Surface);
 			var down = SWF.Message.Create(box.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
 			if (!box.PreProcessMessage(ref down))
 				typeof(SWF.Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { down });

@@ -76,7 +76,6 @@ namespace Eto.WinForms
 
 		static object Native(object o) => o is Widget w ? ((Handler)w.Handler).N : o;
 		static SWF.ToolStripItemCollection Items(object n) => n is SWF.ToolStripDropDownItem d ? d.DropDownItems : ((SWF.ToolStrip)n).Items;
-		static SWF.MenuStrip strip;
 
 		protected override object Invoke(MethodInfo m, object[] a)
 		{
@@ -157,7 +156,7 @@ namespace Eto.WinForms
 				case "set_Panel1": Place(((SWF.SplitContainer)N).Panel1, a[0]); break;
 				case "set_Panel2": Place(((SWF.SplitContainer)N).Panel2, a[0]); break;
 				case "set_Menu":
-					strip = (SWF.MenuStrip)Native(a[0]);
+					var strip = (SWF.MenuStrip)Native(a[0]);
 					((SWF.Form)N).MainMenuStrip = strip;
 					c.Controls.Add(strip);
 					strip.SendToBack();
