@@ -208,9 +208,10 @@ namespace Ed.Eto
 				text = text.Remove(prefix, 1).Insert(prefix, inserted);
 				caret = prefix + inserted.Length;
 			}
-			if (readOnlyLines.Any(l => l >= startLine && l <= endLine))
+			var readOnlyLine = readOnlyLines.FirstOrDefault(l => l >= startLine && l <= endLine);
+			if (readOnlyLine > 0)
 			{
-				Log($"edit refused: line {readOnlyLines.First(l => l >= startLine && l <= endLine)} is read-only");
+				Log($"edit refused: line {readOnlyLine} is read-only");
 				Show(prefix);
 				return false;
 			}
