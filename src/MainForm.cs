@@ -305,7 +305,7 @@ namespace Ed.Eto.TestUI
 			};
 
 			var cbInsert = new CheckBox { Text = "Insert", Checked = false };
-			docSetTextBtn.Click += (s, e) =>
+			docSetTextBtn.Click += async (s, e) =>
 			{
 				if (string.IsNullOrWhiteSpace(roTagTextBox.Text))
 					if (cbInsert.Checked.GetValueOrDefault())
@@ -320,14 +320,14 @@ namespace Ed.Eto.TestUI
 						ed().SetTextAsync(textArea.Text);
 				else if (roTagTextBox.Text.StartsWith("/*:file:*/"))
 				{
-					// Each file replaces the whole document in turn. The one-second sleep runs on
-					// the UI thread, so the window stops responding for about one second per file.
+					// Each file replaces the whole document in turn, shown for about one second
+					// while the window keeps responding.
 					var files = Directory.GetFiles(textArea.Text);
 					foreach (var file in files)
 					{
 						var ftxt = File.ReadAllText(file);
-						ed().SetTextAsync(ftxt);
-						Thread.Sleep(1000);
+						await ed().SetTextAsync(ftxt);
+						await Task.Delay(1000);
 					}
 				}
 				else

@@ -137,9 +137,10 @@ namespace Tests
 				TagBox.Text = "/*:file:*/";
 				Nth<TextArea>(0).Text = folder;
 				Click("Set text");
+				Assert.Equal(File.ReadAllText(Directory.GetFiles(folder).First()), Text);
 				TagBox.Text = "/*:r-o:*/";
-				Assert.Equal(File.ReadAllText(Directory.GetFiles(folder).Last()), Text);
 			});
+			Until(() => Text == File.ReadAllText(Directory.GetFiles(folder).Last()));
 		}
 
 		[Fact]
