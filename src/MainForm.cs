@@ -489,14 +489,15 @@ namespace Ed.Eto.TestUI
 			highlightMatchesCheckBox = new CheckBox { Text = "highlight", Checked = true, ThreeState = false, Enabled = false };
 			cursorFollowsMatchCheckBox = new CheckBox { Text = "follow", Checked = true, ThreeState = false, Enabled = false };
 			findTextBox = new TextBox { Enabled = false };
-			// The search runs again on every keystroke. The two trailing false arguments are
-			// fixed, so the highlight and follow boxes do not affect this call. The
-			// "matches?.Count > 0" check covers both a null result and an empty one before
-			// Aggregate runs.
+			// The search runs again on every keystroke, with the highlight and follow boxes'
+			// values. The "matches?.Count > 0" check covers both a null result and an empty
+			// one before Aggregate runs.
 			findTextBox.TextChanged += async (s, e) =>
 			{
 				var matches = await ed().FindMatchesAsync(findTextBox.Text,
-					isRegexCheckBox.Checked.GetValueOrDefault(), false, false);
+					isRegexCheckBox.Checked.GetValueOrDefault(),
+					highlightMatchesCheckBox.Checked.GetValueOrDefault(),
+					cursorFollowsMatchCheckBox.Checked.GetValueOrDefault());
 				matchesTextArea.Text = matches?.Count > 0
 				? matches.Select(m => (m.Item1.Aggregate((a, b) => a + "," + b),
 				$"sl:{m.Item2}, sc:{m.Item3}, el:{m.Item4}, ec:{m.Item5}"))

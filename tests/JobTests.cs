@@ -189,13 +189,14 @@ namespace Tests
 		[Fact]
 		public void FindListsMatchesWithCaptures()
 		{
-			SetText("ab a\nab");
+			SetText("ab a\nab", 2, 3);
 			Run(() =>
 			{
 				Find<CheckBox>("is regex").Checked = true;
 				Nth<TextBox>(2).Text = "a(b)?";
 				Assert.Equal("matches:ab,b, sl:1, sc:1, el:1, ec:3\nmatches:a,, sl:1, sc:4, el:1, ec:5\nmatches:ab,b, sl:2, sc:1, el:2, ec:3",
 					Nth<TextArea>(3).Text);
+				Assert.Equal(((1, 1), Colors.Magenta), (Editor.GetCurrentPositionAsync().Result, ColorAt(3)));
 				Nth<TextBox>(2).Text = "(";
 				Assert.Equal("< no matches found >", Nth<TextArea>(3).Text);
 			});
