@@ -604,12 +604,7 @@ namespace Ed.Eto.TestUI
 			var boldFont = new Label().Font;
 			boldFont = new global::Eto.Drawing.Font(boldFont.Family,
 				boldFont.Size, global::Eto.Drawing.FontStyle.Bold, global::Eto.Drawing.FontDecoration.None);
-			Func<string, Label> labelFactory = t =>
-			{
-				var l = new Label { Text = t };
-				l.VerticalAlignment = VerticalAlignment.Center;
-				return l;
-			};
+			Func<string, Label> labelFactory = t => new Label { Text = t, VerticalAlignment = VerticalAlignment.Center };
 			Content = new TableLayout
 			{
 				Rows =
@@ -981,7 +976,7 @@ namespace Ed.Eto.TestUI
 
 		/// <summary>
 		/// This handler waits until ed1 has also reported. Nothing ever sets ed1_init, and nothing
-		/// attaches this handler in the code shown.
+		/// attaches this handler.
 		/// </summary>
 		private void Ed2_EditorHasBeenInitialized(object sender, EventArgs ea)
 		{
