@@ -62,7 +62,7 @@ namespace Tests
 		public static void Type(string text) => Surface.SelectedText = text;
 
 		/// <summary>The System.Windows.Forms object that does the widget's work in the platform stand-in.</summary>
-		public static T Native<T>(global::Eto.Widget widget) => (T)((global::Eto.WinForms.Handler)widget.Handler).N;
+		public static T Native<T>(global::Eto.Widget widget) => (T)((global::Eto.WinForms.Handler)widget.Handler).Native;
 
 		/// <summary>Types text into a control's native box, as the keyboard does.</summary>
 		public static void TypeInto(Control control, string text) => Native<SWF.Control>(control).Text = text;

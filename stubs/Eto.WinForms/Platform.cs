@@ -20,32 +20,32 @@ namespace Eto.WinForms
 		public Platform()
 		{
 			var grow = SWF.AutoSizeMode.GrowAndShrink;
-			A<Application.IHandler>(() => new SWF.Control());
-			A<Form.IHandler>(() => new SWF.Form());
-			A<Panel.IHandler>(() => new SWF.Panel { AutoSize = true, AutoSizeMode = grow });
-			A<TableLayout.IHandler>(() => new SWF.TableLayoutPanel { AutoSize = true, AutoSizeMode = grow });
-			A<Splitter.IHandler>(() => new SWF.SplitContainer());
-			A<TabControl.IHandler>(() => new SWF.TabControl());
-			A<TabPage.IHandler>(() => new SWF.TabPage());
-			A<Button.IHandler>(() => new SWF.Button { AutoSize = true, AutoSizeMode = grow });
-			A<CheckBox.IHandler>(() => new SWF.CheckBox { AutoSize = true });
-			A<TextBox.IHandler>(() => new SWF.TextBox());
-			A<TextArea.IHandler>(() => new SWF.TextBox { Multiline = true, AutoSize = false, ScrollBars = SWF.ScrollBars.Vertical });
-			A<RichTextArea.IHandler>(() => new SWF.RichTextBox { ContextMenu = null, AcceptsTab = true });
-			A<NumericStepper.IHandler>(() => new Stepper { Minimum = -1000000, Maximum = 1000000 });
-			A<DropDown.IHandler>(() => new SWF.ComboBox { DropDownStyle = SWF.ComboBoxStyle.DropDownList });
-			A<Label.IHandler>(() => new SWF.Label { AutoSize = true });
-			A<Font.IHandler>(() => null);
-			A<FontFamily.IHandler>(() => null);
-			A<MessageBox.IHandler>(() => new object());
-			A<AboutDialog.IHandler>(() => new object());
-			A<MenuBar.IHandler>(() => new SWF.MenuStrip());
-			A<ContextMenu.IHandler>(() => new SWF.ContextMenuStrip());
-			A<ButtonMenuItem.IHandler>(() => new SWF.ToolStripMenuItem());
-			A<SeparatorMenuItem.IHandler>(() => new SWF.ToolStripSeparator());
+			AddHandler<Application.IHandler>(() => new SWF.Control());
+			AddHandler<Form.IHandler>(() => new SWF.Form());
+			AddHandler<Panel.IHandler>(() => new SWF.Panel { AutoSize = true, AutoSizeMode = grow });
+			AddHandler<TableLayout.IHandler>(() => new SWF.TableLayoutPanel { AutoSize = true, AutoSizeMode = grow });
+			AddHandler<Splitter.IHandler>(() => new SWF.SplitContainer());
+			AddHandler<TabControl.IHandler>(() => new SWF.TabControl());
+			AddHandler<TabPage.IHandler>(() => new SWF.TabPage());
+			AddHandler<Button.IHandler>(() => new SWF.Button { AutoSize = true, AutoSizeMode = grow });
+			AddHandler<CheckBox.IHandler>(() => new SWF.CheckBox { AutoSize = true });
+			AddHandler<TextBox.IHandler>(() => new SWF.TextBox());
+			AddHandler<TextArea.IHandler>(() => new SWF.TextBox { Multiline = true, AutoSize = false, ScrollBars = SWF.ScrollBars.Vertical });
+			AddHandler<RichTextArea.IHandler>(() => new SWF.RichTextBox { ContextMenu = null, AcceptsTab = true });
+			AddHandler<NumericStepper.IHandler>(() => new Stepper { Minimum = -1000000, Maximum = 1000000 });
+			AddHandler<DropDown.IHandler>(() => new SWF.ComboBox { DropDownStyle = SWF.ComboBoxStyle.DropDownList });
+			AddHandler<Label.IHandler>(() => new SWF.Label { AutoSize = true });
+			AddHandler<Font.IHandler>(() => null);
+			AddHandler<FontFamily.IHandler>(() => null);
+			AddHandler<MessageBox.IHandler>(() => new object());
+			AddHandler<AboutDialog.IHandler>(() => new object());
+			AddHandler<MenuBar.IHandler>(() => new SWF.MenuStrip());
+			AddHandler<ContextMenu.IHandler>(() => new SWF.ContextMenuStrip());
+			AddHandler<ButtonMenuItem.IHandler>(() => new SWF.ToolStripMenuItem());
+			AddHandler<SeparatorMenuItem.IHandler>(() => new SWF.ToolStripSeparator());
 		}
 
-		void A<T>(Func<object> native) where T : class => Add<T>(() => Handler.Create<T>(native()));
+		void AddHandler<T>(Func<object> native) where T : class => Add<T>(() => Handler.Create<T>(native()));
 	}
 
 	public class Handler : DispatchProxy
@@ -63,36 +63,36 @@ namespace Eto.WinForms
 			["ValueChanged"] = "OnValueChanged", ["SelectedIndexChanged"] = "OnSelectedIndexChanged", ["MouseDown"] = "OnMouseDown",
 			["Shown"] = "OnLoadComplete", ["Opening"] = "OnOpening", ["Closed"] = "OnClosed",
 		};
-		public object N;
-		Widget W;
+		public object Native;
+		Widget Widget;
 		readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
 		public static T Create<T>(object native) where T : class
 		{
 			var h = Create<T, Handler>();
-			((Handler)(object)h).N = native;
+			((Handler)(object)h).Native = native;
 			return h;
 		}
 
-		static object Native(object o) => o is Widget w ? ((Handler)w.Handler).N : o;
+		static object NativeOf(object o) => o is Widget w ? ((Handler)w.Handler).Native : o;
 		static SWF.ToolStripItemCollection Items(object n) => n is SWF.ToolStripDropDownItem d ? d.DropDownItems : ((SWF.ToolStrip)n).Items;
 
 		protected override object Invoke(MethodInfo m, object[] a)
 		{
-			var c = N as SWF.Control;
-			var t = N as SWF.TextBoxBase;
-			var layout = N as SWF.TableLayoutPanel;
-			var w = W as Application;
+			var c = Native as SWF.Control;
+			var t = Native as SWF.TextBoxBase;
+			var layout = Native as SWF.TableLayoutPanel;
+			var w = Widget as Application;
 			switch (m.Name)
 			{
-				case "set_Widget": W = (Widget)a[0]; return null;
-				case "get_Widget": return W;
+				case "set_Widget": Widget = (Widget)a[0]; return null;
+				case "get_Widget": return Widget;
 				case "Initialize": Wire(); return null;
-				case "get_VisualControls": return (W as Container)?.Controls ?? Enumerable.Empty<Control>();
+				case "get_VisualControls": return (Widget as Container)?.Controls ?? Enumerable.Empty<Control>();
 				case "get_RecurseToChildren": return true;
 				case "Run":
 					((Application.ICallback)((ICallbackSource)w).Callback).OnInitialized(w, EventArgs.Empty);
-					SWF.Application.Run((SWF.Form)Native(w.MainForm));
+					SWF.Application.Run((SWF.Form)NativeOf(w.MainForm));
 					return null;
 				case "Quit": SWF.Application.Exit(); return null;
 				case "Invoke" when c.InvokeRequired: c.Invoke((Action)a[0]); return null;
@@ -101,15 +101,15 @@ namespace Eto.WinForms
 				case "get_CommonModifier": return Keys.Control;
 				case "get_AlternateModifier": return Keys.Alt;
 				case "Create" when a.Length == 1:
-					try { N = new SD.FontFamily((string)a[0]); }
-					catch (ArgumentException) { N = SD.FontFamily.GenericMonospace; }
+					try { Native = new SD.FontFamily((string)a[0]); }
+					catch (ArgumentException) { Native = SD.FontFamily.GenericMonospace; }
 					return null;
 				case "Create" when a.Length == 4:
-					N = new SD.Font((SD.FontFamily)Native(a[0]), (float)a[1], (SD.FontStyle)(int)(FontStyle)a[2]);
+					Native = new SD.Font((SD.FontFamily)NativeOf(a[0]), (float)a[1], (SD.FontStyle)(FontStyle)a[2]);
 					return null;
 				case "ShowDialog":
-					values.TryGetValue(W is AboutDialog ? "ProgramName" : "Text", out var text);
-					values.TryGetValue(W is AboutDialog ? "Title" : "Caption", out var caption);
+					values.TryGetValue(Widget is AboutDialog ? "ProgramName" : "Text", out var text);
+					values.TryGetValue(Widget is AboutDialog ? "Title" : "Caption", out var caption);
 					var main = SWF.Application.OpenForms[0];
 					var focused = main.ActiveControl;
 					SWF.MessageBox.Show(text + "", caption + "");
@@ -129,10 +129,10 @@ namespace Eto.WinForms
 					return null;
 				case "set_ToolTip" when c != null: tips.SetToolTip(c, (string)a[0]); break;
 				case "set_DataStore":
-					var box = (SWF.ComboBox)N;
+					var box = (SWF.ComboBox)Native;
 					box.Items.Clear();
 					foreach (var o in (IEnumerable<object>)a[0])
-						box.Items.Add(((ListControl)W).ItemTextBinding?.GetValue(o) ?? o + "");
+						box.Items.Add(((ListControl)Widget).ItemTextBinding?.GetValue(o) ?? o + "");
 					break;
 				case "CreateControl":
 					layout.ColumnCount = (int)a[0];
@@ -140,61 +140,61 @@ namespace Eto.WinForms
 					for (int i = 0; i < layout.ColumnCount; i++) layout.ColumnStyles.Add(new SWF.ColumnStyle());
 					for (int i = 0; i < layout.RowCount; i++) layout.RowStyles.Add(new SWF.RowStyle());
 					return null;
-				case "Add" when Native(a[0]) is SWF.Control child:
+				case "Add" when NativeOf(a[0]) is SWF.Control child:
 					(child.Dock, child.Margin) = (SWF.DockStyle.Fill, SWF.Padding.Empty);
 					layout.Controls.Add(child, (int)a[1], (int)a[2]);
 					return null;
 				case "SetColumnScale": layout.ColumnStyles[(int)a[0]] = new SWF.ColumnStyle((bool)a[1] ? SWF.SizeType.Percent : 0, 100); return null;
 				case "SetRowScale": layout.RowStyles[(int)a[0]] = new SWF.RowStyle((bool)a[1] ? SWF.SizeType.Percent : 0, 100); return null;
-				case "InsertTab": ((SWF.TabControl)N).TabPages.Insert((int)a[0], (SWF.TabPage)Native(a[1])); return null;
+				case "InsertTab": ((SWF.TabControl)Native).TabPages.Insert((int)a[0], (SWF.TabPage)NativeOf(a[1])); return null;
 				// Mono draws a multiline TextBox one line high after its font changes, until Multiline is set anew.
-				case "set_Font" when N is SWF.TextBox multiline && multiline.Multiline:
-					multiline.Font = (SD.Font)Native(a[0]);
+				case "set_Font" when Native is SWF.TextBox multiline && multiline.Multiline:
+					multiline.Font = (SD.Font)NativeOf(a[0]);
 					(multiline.Multiline, multiline.Multiline) = (false, true);
 					return null;
 				case "set_Content": Place(c, a[0]); break;
-				case "set_Panel1": Place(((SWF.SplitContainer)N).Panel1, a[0]); break;
-				case "set_Panel2": Place(((SWF.SplitContainer)N).Panel2, a[0]); break;
+				case "set_Panel1": Place(((SWF.SplitContainer)Native).Panel1, a[0]); break;
+				case "set_Panel2": Place(((SWF.SplitContainer)Native).Panel2, a[0]); break;
 				case "set_Menu":
-					var strip = (SWF.MenuStrip)Native(a[0]);
-					((SWF.Form)N).MainMenuStrip = strip;
+					var strip = (SWF.MenuStrip)NativeOf(a[0]);
+					((SWF.Form)Native).MainMenuStrip = strip;
 					c.Controls.Add(strip);
 					strip.SendToBack();
 					break;
-				case "AddMenu": Items(N).Insert((int)a[0], (SWF.ToolStripItem)Native(a[1])); return null;
-				case "RemoveMenu": Items(N).Remove((SWF.ToolStripItem)Native(a[0])); return null;
-				case "get_ApplicationMenu": return ((SWF.ToolStrip)N).Items[0].Tag;
-				case "SetQuitItem": Items(((SWF.ToolStrip)N).Items[0]).Add((SWF.ToolStripItem)Native(a[0])); return null;
-				case "SetAboutItem": ((SWF.ToolStrip)N).Items.Add(new SWF.ToolStripMenuItem("&Help", null, (SWF.ToolStripItem)Native(a[0]))); return null;
+				case "AddMenu": Items(Native).Insert((int)a[0], (SWF.ToolStripItem)NativeOf(a[1])); return null;
+				case "RemoveMenu": Items(Native).Remove((SWF.ToolStripItem)NativeOf(a[0])); return null;
+				case "get_ApplicationMenu": return ((SWF.ToolStrip)Native).Items[0].Tag;
+				case "SetQuitItem": Items(((SWF.ToolStrip)Native).Items[0]).Add((SWF.ToolStripItem)NativeOf(a[0])); return null;
+				case "SetAboutItem": ((SWF.ToolStrip)Native).Items.Add(new SWF.ToolStripMenuItem("&Help", null, (SWF.ToolStripItem)NativeOf(a[0]))); return null;
 				case "Show" when a.Length == 2:
 					var p = (PointF?)a[1] ?? PointF.Empty;
-					((SWF.ContextMenuStrip)N).Show((SWF.Control)Native(a[0]), (int)p.X, (int)p.Y);
+					((SWF.ContextMenuStrip)Native).Show((SWF.Control)NativeOf(a[0]), (int)p.X, (int)p.Y);
 					return null;
 			}
 			var name = m.Name.Length > 4 && m.Name[3] == '_' ? m.Name.Substring(4) : null;
 			name = name != null && renames.TryGetValue(name, out var renamed) ? renamed : name;
-			var np = name == null ? null : N?.GetType().GetProperties().FirstOrDefault(x => x.Name == name);
+			var np = name == null ? null : Native?.GetType().GetProperties().FirstOrDefault(x => x.Name == name);
 			if (m.Name.StartsWith("set_"))
 			{
 				values[name] = a[0];
-				try { np?.SetValue(N, Conv(a[0], np.PropertyType)); }
+				try { np?.SetValue(Native, Conv(a[0], np.PropertyType)); }
 				catch (Exception) { }
 				return null;
 			}
 			if (name != null)
 			{
-				try { if (np?.GetValue(N) is object native) return Conv(native, m.ReturnType); }
+				try { if (np?.GetValue(Native) is object native) return Conv(native, m.ReturnType); }
 				catch (Exception) { }
 				return values.TryGetValue(name, out var v) ? v : Conv(null, m.ReturnType);
 			}
-			if (a.Length == 0 && N?.GetType().GetMethod(m.Name, Type.EmptyTypes) is MethodInfo nm)
-				return Conv(nm.Invoke(N, null), m.ReturnType);
+			if (a.Length == 0 && Native?.GetType().GetMethod(m.Name, Type.EmptyTypes) is MethodInfo nm)
+				return Conv(nm.Invoke(Native, null), m.ReturnType);
 			return Conv(null, m.ReturnType);
 		}
 
 		static void Place(SWF.Control parent, object content)
 		{
-			if (!(Native(content) is SWF.Control child)) return;
+			if (!(NativeOf(content) is SWF.Control child)) return;
 			child.Dock = SWF.DockStyle.Fill;
 			parent.Controls.Add(child);
 			child.BringToFront();
@@ -208,7 +208,7 @@ namespace Eto.WinForms
 			{
 				case null: return to.IsValueType && to != typeof(void) ? Activator.CreateInstance(to) : null;
 				case var _ when to.IsInstanceOfType(v): return v;
-				case Widget w: r = Native(w); break;
+				case Widget w: r = NativeOf(w); break;
 				case Size s: r = new SD.Size(s.Width, s.Height); break;
 				case SD.Size s: r = new Size(s.Width, s.Height); break;
 				case Color col: r = SD.Color.FromArgb(col.ToArgb()); break;
@@ -231,18 +231,18 @@ namespace Eto.WinForms
 
 		void Wire()
 		{
-			if (N is SWF.Control c)
-				(c.Tag, _) = (W, W is Application || c is SWF.RichTextBox ? c.Handle : default);
-			if (N is SWF.ToolStripItem item)
-				item.Tag = W;
-			if (N is SWF.Form form)
+			if (Native is SWF.Control c)
+				(c.Tag, _) = (Widget, Widget is Application || c is SWF.RichTextBox ? c.Handle : default);
+			if (Native is SWF.ToolStripItem item)
+				item.Tag = Widget;
+			if (Native is SWF.Form form)
 				form.Load += (s, e) => Fit(form, form);
-			var callback = (W as ICallbackSource)?.Callback;
-			foreach (var ev in N?.GetType().GetEvents() ?? new EventInfo[0])
+			var callback = (Widget as ICallbackSource)?.Callback;
+			foreach (var ev in Native?.GetType().GetEvents() ?? new EventInfo[0])
 				if (callback != null && events.TryGetValue(ev.Name, out var on)
 					&& callback.GetType().GetInterfaces().Select(i => i.GetMethod(on)).FirstOrDefault(x => x != null) is MethodInfo cm)
-					ev.AddEventHandler(N, Delegate.CreateDelegate(ev.EventHandlerType,
-						new Relay { W = W, M = cm, Callback = callback }, typeof(Relay).GetMethod(nameof(Relay.Fire))));
+					ev.AddEventHandler(Native, Delegate.CreateDelegate(ev.EventHandlerType,
+						new Relay { Widget = Widget, Method = cm, Callback = callback }, typeof(Relay).GetMethod(nameof(Relay.Fire))));
 		}
 
 		// Mono opens the form at its minimum size and leaves each splitter where it was: each splitter
@@ -264,11 +264,11 @@ namespace Eto.WinForms
 
 		public class Relay
 		{
-			public Widget W;
-			public MethodInfo M;
+			public Widget Widget;
+			public MethodInfo Method;
 			public object Callback;
 
-			public void Fire(object sender, EventArgs e) => M.Invoke(Callback, new[] { W, Conv(e, M.GetParameters()[1].ParameterType) });
+			public void Fire(object sender, EventArgs e) => Method.Invoke(Callback, new[] { Widget, Conv(e, Method.GetParameters()[1].ParameterType) });
 		}
 	}
 
